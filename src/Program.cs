@@ -77,7 +77,7 @@ namespace MS_ImportCustomReport
                         Console.WriteLine(string.Format("Report Folder Path found at: {0}", reportFolderPath));
 
                         //get the directory where the program is located
-                        string localBinFolderPath = Path.GetDirectoryName(Assembly.GetAssembly(typeof(Program)).CodeBase).Remove(0, 6);
+                        string localBinFolderPath = Path.GetDirectoryName(new Uri(Assembly.GetAssembly(typeof(Program)).CodeBase).LocalPath);
 
                         string indexFilePath = Path.Combine(localBinFolderPath, "index.xml");
 
@@ -165,6 +165,7 @@ namespace MS_ImportCustomReport
                                         // An existing report file of the same name in the shared
                                         // folder is overwritten.
                                         File.Copy(file, destFileName, true);
+                                        repxCount++;
                                         //copy the layout file also
                                         string layoutFileName = string.Format("{0}.xml", Path.GetFileNameWithoutExtension(file));
                                         string fullLayoutFileName = Path.Combine(Path.GetDirectoryName(file), layoutFileName);
@@ -177,10 +178,6 @@ namespace MS_ImportCustomReport
                                             try
                                             {
                                                 File.Copy(fullLayoutFileName, destLayoutFileName, true);
-                                                // The count goes up only when a layout file is
-                                                // copied, so a report copied without its layout
-                                                // still counts as none found.
-                                                repxCount++;
                                             }
                                             catch (Exception ex)
                                             {

@@ -70,14 +70,6 @@ namespace MS_ImportCustomReport
             {
             }
 
-            public string strFileName
-            {
-                get
-                {
-                    return (string)this["strFileName"];
-                }
-            }
-
             public string strReportType
             {
                 get

@@ -27,7 +27,14 @@ namespace MS_ImportCustomReport
             Console.WriteLine("Building connection string...");
 
             //We'll get the connection string straight away
-            getUserConnectionString();
+            try
+            {
+                getUserConnectionString();
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message);
+            }
 
             // Execution continues with an empty connection string; the open call below then fails
             // and its message is printed.
@@ -68,11 +75,10 @@ namespace MS_ImportCustomReport
                 // Only the first row of the preferences table is read for the folder path.
                 if (dr.HasRows)
                 {
-                    // Each reader is left open; the connection is closed only in the finally block
-                    // at the end.
                     if (dr.Read())
                     {
                         string reportFolderPath = dr["sCRMReportPath_UNC"].ToString();
+                        dr.Close();
                         Console.Write(Environment.NewLine);
                         Console.WriteLine(string.Format("Report Folder Path found at: {0}", reportFolderPath));
 
@@ -112,6 +118,7 @@ namespace MS_ImportCustomReport
                                         Console.Write(Environment.NewLine);
                                         Console.WriteLine("Report Types loaded.");
                                     }
+                                    drReportType.Close();
                                 }
                                 catch (Exception ex)
                                 {
@@ -140,6 +147,7 @@ namespace MS_ImportCustomReport
                                         Console.Write(Environment.NewLine);
                                         Console.WriteLine("Report Categories loaded.");
                                     }
+                                    drReportType.Close();
                                 }
                                 catch (Exception ex)
                                 {
@@ -285,6 +293,7 @@ namespace MS_ImportCustomReport
                     tblReportIDUpdate = int.Parse(dr["lngID"].ToString());
                     ysnTableExist = true;
                 }
+                dr.Close();
 
                 return ysnTableExist;
             }

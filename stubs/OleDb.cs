@@ -82,6 +82,11 @@ namespace System.Data.OleDb
             return odbcDataReader.Read();
         }
 
+        public void Close()
+        {
+            odbcDataReader.Close();
+        }
+
         public object this[string name]
         {
             get

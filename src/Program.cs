@@ -46,7 +46,7 @@ namespace MS_ImportCustomReport
             //Open Connection
             OleDbConnection conn = new OleDbConnection();
             conn.ConnectionString = connectionString;
-            OleDbCommand cmdGetFlag;
+            OleDbCommand cmdGetReportFolder;
 
 
             //open the connection
@@ -66,11 +66,11 @@ namespace MS_ImportCustomReport
 
 
             //Get the report folder
-            cmdGetFlag = new OleDbCommand("SELECT * FROM tblPreferencesDefaultReports", conn);
+            cmdGetReportFolder = new OleDbCommand("SELECT * FROM tblPreferencesDefaultReports", conn);
 
             try
             {
-                OleDbDataReader dr = cmdGetFlag.ExecuteReader();
+                OleDbDataReader dr = cmdGetReportFolder.ExecuteReader();
 
                 // Only the first row of the preferences table is read for the folder path.
                 if (dr.HasRows)
@@ -127,27 +127,27 @@ namespace MS_ImportCustomReport
                                 }
 
                                 //load report category
-                                OleDbCommand cmdGetReportType2 = new OleDbCommand("SELECT * FROM tblReportCategory", conn);
+                                OleDbCommand cmdGetReportCategory = new OleDbCommand("SELECT * FROM tblReportCategory", conn);
                                 List<ReportType> listReportCategory = new List<ReportType>();
                                 try
                                 {
-                                    OleDbDataReader drReportType = cmdGetReportType2.ExecuteReader();
+                                    OleDbDataReader drReportCategory = cmdGetReportCategory.ExecuteReader();
 
-                                    if (drReportType.HasRows)
+                                    if (drReportCategory.HasRows)
                                     {
-                                        while (drReportType.Read())
+                                        while (drReportCategory.Read())
                                         {
                                             listReportCategory.Add(new ReportType()
                                             {
-                                                lngTypeID = int.Parse(drReportType["Category"].ToString()),
-                                                strType = drReportType["CategoryName"].ToString()
+                                                lngTypeID = int.Parse(drReportCategory["Category"].ToString()),
+                                                strType = drReportCategory["CategoryName"].ToString()
                                             });
                                         }
 
                                         Console.Write(Environment.NewLine);
                                         Console.WriteLine("Report Categories loaded.");
                                     }
-                                    drReportType.Close();
+                                    drReportCategory.Close();
                                 }
                                 catch (Exception ex)
                                 {
@@ -274,14 +274,14 @@ namespace MS_ImportCustomReport
 
         private static bool CheckReferenceToRepx(OleDbConnection conn, Index index, List<ReportType> listReportType, List<ReportType> listReportCategory, string fileName)
         {
-            var ysnTableExist = false;
+            var ysnTableEntryExist = false;
             string sqlCheckTableEntry = "SELECT * FROM tblReport " +
                      " WHERE (sReportPath = ?) ";
-            OleDbCommand cmdGetFlag = new OleDbCommand(sqlCheckTableEntry, conn);
-            cmdGetFlag.Parameters.AddWithValue("?", fileName);
+            OleDbCommand cmdCheckTableEntry = new OleDbCommand(sqlCheckTableEntry, conn);
+            cmdCheckTableEntry.Parameters.AddWithValue("?", fileName);
             try
             {
-                OleDbDataReader dr = cmdGetFlag.ExecuteReader();
+                OleDbDataReader dr = cmdCheckTableEntry.ExecuteReader();
 
                 // Only the first matching row is used; if several rows share the same report path,
                 // the others are ignored.
@@ -291,11 +291,11 @@ namespace MS_ImportCustomReport
                     // The found id is kept in a static property that the update step reads later,
                     // so this check must run right before the update for the same file.
                     tblReportIDUpdate = int.Parse(dr["lngID"].ToString());
-                    ysnTableExist = true;
+                    ysnTableEntryExist = true;
                 }
                 dr.Close();
 
-                return ysnTableExist;
+                return ysnTableEntryExist;
             }
             catch (Exception ex)
             {
@@ -303,7 +303,7 @@ namespace MS_ImportCustomReport
                 Console.WriteLine(string.Format("Error: {0}", ex.Message));
                 // A failed lookup returns false, which makes the caller insert a new row instead
                 // of updating.
-                return ysnTableExist;
+                return ysnTableEntryExist;
             }
         }
 
@@ -394,29 +394,29 @@ namespace MS_ImportCustomReport
             }
 
             //SQL Update command
-            string sqlInsertCommand = "UPDATE  tblReport " +
+            string sqlUpdateCommand = "UPDATE  tblReport " +
                 " SET sDescription = ?, sReportPath = ?, lngGroupID = ?, lngReportTypeID = ?, ReportName = ?, ysnDisplay = ?, lngCategoryID = ?, ysnXMLDataSet = ?, ysnRange = ?, RangeType = ?, FunctionName = ?, lngDateIdentifier = ?, lngExtended = ?, lngDateRangeField = ?, lngStatusType = ? " + 
                 string.Format(" WHERE lngID = {0}", tblReportIDUpdate);
-            OleDbCommand cmdInsertData = new OleDbCommand(sqlInsertCommand, conn);
-            cmdInsertData.Parameters.AddWithValue("?", dr.sDescription);
-            cmdInsertData.Parameters.AddWithValue("?", fileName);
-            cmdInsertData.Parameters.AddWithValue("?", dr.lngGroupID);
-            cmdInsertData.Parameters.AddWithValue("?", reportType_lngID);
-            cmdInsertData.Parameters.AddWithValue("?", dr.ReportName);
-            cmdInsertData.Parameters.AddWithValue("?", true);
-            cmdInsertData.Parameters.AddWithValue("?", lngCategoryID);
-            cmdInsertData.Parameters.AddWithValue("?", dr.ysnXMLDataSet);
-            cmdInsertData.Parameters.AddWithValue("?", dr.ysnRange);
-            cmdInsertData.Parameters.AddWithValue("?", dr.RangeType);
-            cmdInsertData.Parameters.AddWithValue("?", dr.FunctionName);
-            cmdInsertData.Parameters.AddWithValue("?", dr.lngDateIdentifier);
-            cmdInsertData.Parameters.AddWithValue("?", dr.lngExtended);
-            cmdInsertData.Parameters.AddWithValue("?", dr.lngDateRangeField);
-            cmdInsertData.Parameters.AddWithValue("?", dr.lngStatusType);
+            OleDbCommand cmdUpdateData = new OleDbCommand(sqlUpdateCommand, conn);
+            cmdUpdateData.Parameters.AddWithValue("?", dr.sDescription);
+            cmdUpdateData.Parameters.AddWithValue("?", fileName);
+            cmdUpdateData.Parameters.AddWithValue("?", dr.lngGroupID);
+            cmdUpdateData.Parameters.AddWithValue("?", reportType_lngID);
+            cmdUpdateData.Parameters.AddWithValue("?", dr.ReportName);
+            cmdUpdateData.Parameters.AddWithValue("?", true);
+            cmdUpdateData.Parameters.AddWithValue("?", lngCategoryID);
+            cmdUpdateData.Parameters.AddWithValue("?", dr.ysnXMLDataSet);
+            cmdUpdateData.Parameters.AddWithValue("?", dr.ysnRange);
+            cmdUpdateData.Parameters.AddWithValue("?", dr.RangeType);
+            cmdUpdateData.Parameters.AddWithValue("?", dr.FunctionName);
+            cmdUpdateData.Parameters.AddWithValue("?", dr.lngDateIdentifier);
+            cmdUpdateData.Parameters.AddWithValue("?", dr.lngExtended);
+            cmdUpdateData.Parameters.AddWithValue("?", dr.lngDateRangeField);
+            cmdUpdateData.Parameters.AddWithValue("?", dr.lngStatusType);
 
             try
             {
-                cmdInsertData.ExecuteNonQuery();
+                cmdUpdateData.ExecuteNonQuery();
                 Console.Write(Environment.NewLine);
                 Console.WriteLine(string.Format("The definition for user report {0} was updated.", fileName));
                 Console.Write(Environment.NewLine);
@@ -432,7 +432,7 @@ namespace MS_ImportCustomReport
         public static void getUserConnectionString() {
 
             string sqlServerName = "";
-            string sqlServerIP = "";
+            string loginPath = "";
             string sqlDatabase = "";
             string login = "";
 
@@ -453,14 +453,14 @@ namespace MS_ImportCustomReport
             // which value lands where.
             sqlDatabase = nodeList[0].ChildNodes.Item(0).InnerText.Trim();
             sqlServerName = nodeList[0].ChildNodes.Item(1).InnerText.Trim();
-            sqlServerIP = nodeList[0].ChildNodes.Item(2).InnerText.Trim();
+            loginPath = nodeList[0].ChildNodes.Item(2).InnerText.Trim();
 
             // The credentials file is looked for in the directory part of the third config value,
             // not in the program folder.
-            login = getLoginCredentials(Path.GetDirectoryName(sqlServerIP) + "\\ms.xml");
+            login = getLoginCredentials(Path.GetDirectoryName(loginPath) + "\\ms.xml");
             // The same call is made twice; only the second result is kept, so both read the same
             // file and the value does not change.
-            login = getLoginCredentials(Path.GetDirectoryName(sqlServerIP) + "\\ms.xml");
+            login = getLoginCredentials(Path.GetDirectoryName(loginPath) + "\\ms.xml");
 
             connectionString = string.Format("Provider=SQLOLEDB;DRIVER=SQL Server;SERVER={0};Persist Security Info=True;DATABASE={1};{2}", sqlServerName, sqlDatabase, login);
 

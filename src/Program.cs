@@ -223,9 +223,9 @@ namespace MS_ImportCustomReport
                                 if (repxCount == 0)
                                 {
                                     Console.Write(Environment.NewLine);
-                                    Console.WriteLine(string.Format(".repx File not found in current directory"));
+                                    Console.WriteLine(".repx File not found in current directory");
                                     Console.Write(Environment.NewLine);
-                                    Console.WriteLine(string.Format("Press Enter to EXIT"));
+                                    Console.WriteLine("Press Enter to EXIT");
                                 }
                             }
                             catch (Exception ex)
@@ -330,7 +330,7 @@ namespace MS_ImportCustomReport
             if (listReportCategory.Find(r => r.strType == indexReportCategory) != null)
             {
                 //get the lngID
-                lngCategoryID = decimal.Parse(listReportCategory.Find(r => r.strType == indexReportCategory).lngTypeID.ToString());
+                lngCategoryID = listReportCategory.Find(r => r.strType == indexReportCategory).lngTypeID;
             }
 
             //SQL Insert command
@@ -390,7 +390,7 @@ namespace MS_ImportCustomReport
             if (listReportCategory.Find(r => r.strType == indexReportCategory) != null)
             {
                 //get the lngID
-                lngCategoryID = decimal.Parse(listReportCategory.Find(r => r.strType == indexReportCategory).lngTypeID.ToString());
+                lngCategoryID = listReportCategory.Find(r => r.strType == indexReportCategory).lngTypeID;
             }
 
             //SQL Update command
